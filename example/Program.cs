@@ -35,8 +35,8 @@ namespace OdinsKnot.Example
             string line;
             while (!quit && (line = System.Console.ReadLine()) != null)
             {
-                string[] words = line.Trim().Split(' ', 2);
-                string arg = words.Length > 1 ? words[1] : "";
+                string[] words = line.TrimStart().Split(' ', 2);
+                string arg = words.Length < 2 ? "" : words[0] == "type" ? words[1] : words[1].Trim();
                 float seconds = FrameTime;
                 try
                 {
