@@ -77,10 +77,10 @@ public class Player : Character
         return _inventory;
     }
 
+    // The game's spawn effects would run here; Odin's Knot listens after it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned()
     {
-        m_health = 25f;
     }
 
     // One line of the save file: "position x y z", "biome Swamp", "item <stack> <weight of one>

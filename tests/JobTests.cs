@@ -89,8 +89,9 @@ namespace OdinsKnot.Tests
             Assert.Contains("[Popup] Odin's Knot: what are you doing? []", output);
             Assert.Contains("[HUD TopLeft] Knot tied: Bring copper to the forge", output);
             Assert.Contains("[Popup] Odin's Knot: what are you doing? [Bring copper to the forge]", output);
-            Assert.DoesNotContain("Something else", File.ReadAllText("character.txt"));
-            Assert.Contains("data OdinsKnot.Note Bring copper to the forge", File.ReadAllText("character.txt"));
+            string save = File.ReadAllText("character.txt");
+            Assert.DoesNotContain("Something else", save);
+            Assert.Contains("data OdinsKnot.Note Bring copper to the forge", save);
         }
 
         [Fact]
