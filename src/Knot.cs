@@ -6,7 +6,6 @@ using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using TMPro;
 
 namespace OdinsKnot
 {

@@ -1,13 +1,8 @@
-using System;
-using System.Linq;
-using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
 
 namespace OdinsKnot
 {
