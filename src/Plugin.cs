@@ -11,7 +11,7 @@ namespace OdinsKnot
     {
         public const string Guid = "talvira.valheim.odinsknot";
         public const string Name = "Odin's Knot";
-        public const string Version = "0.1.3";
+        public const string Version = BuildInfo.Version;
 
         internal static ManualLogSource Log;
 
