@@ -125,7 +125,7 @@ namespace OdinsKnot
         {
             if (!IsOpen) return;
 
-            // A menu or inventory opens: the phrase waits where it is.
+            // A menu or inventory opens: the scroll waits where it is.
             if (_dismissedAt >= 0f)
             {
                 float t = (Time.unscaledTime - _dismissedAt) / QuickFade;
